@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Reflection;
 using System.Windows;
 using System.Net;
@@ -13,7 +14,7 @@ namespace ZalreRel
     public partial class MainWindow : Window
     {
         private int version;
-        const string url = "https://public.raltanix.example/update.php";
+        static readonly string url = ConfigurationManager.AppSettings["updateUrl"];
         const string tmpFile = "update.exe";
 
         public MainWindow()

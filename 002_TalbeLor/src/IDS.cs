@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Net.Security;
 using System.Reflection;
@@ -16,7 +17,7 @@ namespace TalbeLor
     class IDS
     {
         private string _baseUrl;
-        private const String url = "https://updates.example/update.php";
+        private static readonly String url = ConfigurationManager.AppSettings["updateUrl"];
 
         private Assembly Coversioned = Assembly.GetEntryAssembly();
 
