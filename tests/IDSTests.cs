@@ -55,6 +55,9 @@ namespace Tests
             Assert.Null(list.devices[1].questions);
             Assert.Equal(170, list.patient.height);
             Assert.Equal(72, list.patient.weight);
+
+            // Accented credentials reach the server as the UTF-8 the body declares, whatever the code page.
+            Assert.Equal(0, new IDS(baseUrl).OTPRequestSelect("hélène", "mot de passe à accents"));
         }
 
         [Fact]

@@ -140,7 +140,7 @@ namespace TalbeLor
                     // steps pass the session value in the JSON body instead.
                     client.Headers.Add(HttpRequestHeader.Cookie, "sessionids=" + sessionids);
                 }
-                byte[] response = client.UploadData(url, "POST", Encoding.Default.GetBytes(parameters));
+                byte[] response = client.UploadData(url, "POST", Encoding.UTF8.GetBytes(parameters));
                 string result = Encoding.UTF8.GetString(response);
                 client.Dispose();
                 return result;
@@ -284,7 +284,7 @@ namespace TalbeLor
                 client.Headers["Content-Type"] = "application/json;charset=utf-8;";
                 client.Headers.Add(HttpRequestHeader.Cookie, "sessionids=" + sessionids);
 
-                byte[] ps = Encoding.Default.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(data));
+                byte[] ps = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(data));
                 // The upload starts before the handlers are attached, so very early progress or
                 // completion events may not reach the window. Disposing right after does not wait
                 // for the upload to finish.
