@@ -79,22 +79,23 @@ namespace TalbeLor
 
             try
             {
-                WebClient webClient = new WebClient
+                using (WebClient webClient = new WebClient
                 {
                     Headers = { { "Content-Type", "application/x-www-form-urlencoded" } }
-                };
-
-                byte[] content = webClient.UploadData(url, "POST", System.Text.Encoding.Default.GetBytes("version=" + version.ToString()));
-
-                Update update = Newtonsoft.Json.JsonConvert.DeserializeObject<Update>(System.Text.Encoding.UTF8.GetString(content));
-
-                // A server version only counts as newer when strictly greater; equal means no
-                // update.
-                if (update.version > Convert.ToInt32(version))
+                })
                 {
-                    return true;
+                    byte[] content = webClient.UploadData(url, "POST", System.Text.Encoding.Default.GetBytes("version=" + version.ToString()));
+
+                    Update update = Newtonsoft.Json.JsonConvert.DeserializeObject<Update>(System.Text.Encoding.UTF8.GetString(content));
+
+                    // A server version only counts as newer when strictly greater; equal means no
+                    // update.
+                    if (update.version > Convert.ToInt32(version))
+                    {
+                        return true;
+                    }
+                    return false;
                 }
-                return false;
             }
             catch (Exception e)
             {
@@ -132,18 +133,19 @@ namespace TalbeLor
             {
                 // Counts requests made through this method; nothing shown reads it.
                 i++;
-                WebClient client = new WebClient();
-                client.Headers["Content-Type"] = "application/json;charset=utf-8;";
-                if (needIdsCookie)
+                using (WebClient client = new WebClient())
                 {
-                    // Only endpoints that need an established session get the cookie; the OTP
-                    // steps pass the session value in the JSON body instead.
-                    client.Headers.Add(HttpRequestHeader.Cookie, "sessionids=" + sessionids);
+                    client.Headers["Content-Type"] = "application/json;charset=utf-8;";
+                    if (needIdsCookie)
+                    {
+                        // Only endpoints that need an established session get the cookie; the OTP
+                        // steps pass the session value in the JSON body instead.
+                        client.Headers.Add(HttpRequestHeader.Cookie, "sessionids=" + sessionids);
+                    }
+                    byte[] response = client.UploadData(url, "POST", Encoding.UTF8.GetBytes(parameters));
+                    string result = Encoding.UTF8.GetString(response);
+                    return result;
                 }
-                byte[] response = client.UploadData(url, "POST", Encoding.UTF8.GetBytes(parameters));
-                string result = Encoding.UTF8.GetString(response);
-                client.Dispose();
-                return result;
             }
             catch (Exception)
             {
@@ -157,14 +159,15 @@ namespace TalbeLor
         {
             try
             {
-                WebClient client = new WebClient();
-                client.Headers["Content-Type"] = "application/x-www-form-urlencoded";
-                client.Headers.Add(HttpRequestHeader.Cookie, "sessionids=" + sessionids);
-                // Unlike the POST helper, this one always sends the cookie and returns null
-                // instead of throwing on failure.
-                string result = client.DownloadString(url);
-                client.Dispose();
-                return result;
+                using (WebClient client = new WebClient())
+                {
+                    client.Headers["Content-Type"] = "application/x-www-form-urlencoded";
+                    client.Headers.Add(HttpRequestHeader.Cookie, "sessionids=" + sessionids);
+                    // Unlike the POST helper, this one always sends the cookie and returns null
+                    // instead of throwing on failure.
+                    string result = client.DownloadString(url);
+                    return result;
+                }
             }
             catch (Exception e)
             {
