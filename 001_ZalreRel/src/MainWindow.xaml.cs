@@ -66,6 +66,12 @@ namespace ZalreRel
 
         void Request_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                MessageBox.Show("Le téléchargement de la mise à jour a échoué, merci de vérifier votre connexion internet.", "Erreur de connexion", MessageBoxButton.OK, MessageBoxImage.Error);
+                this.Close();
+                return;
+            }
             Console.WriteLine("Fini");
             Process.Start(tmpFile);
             this.Close();
