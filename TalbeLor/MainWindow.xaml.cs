@@ -74,7 +74,7 @@ namespace TalbeLor
             VersionText.Text = "Version " + ids.GetCurrentUserDomain();
             LoginPanel.Visibility = Visibility.Collapsed;
             ConnectedPanel.Visibility = Visibility.Visible;
-            Browser.NavigateToStream(Application.GetResourceStream(new Uri("src/form.html", UriKind.Relative)).Stream);
+            Browser.NavigateToStream(Application.GetResourceStream(new Uri("form.html", UriKind.Relative)).Stream);
         }
 
         void Browser_LoadCompleted(object sender, NavigationEventArgs e)
