@@ -17,9 +17,9 @@ namespace TalbeLor
     class IDS
     {
         private string _baseUrl;
-        private static readonly String url = ConfigurationManager.AppSettings["updateUrl"];
+        private static readonly String updateUrl = ConfigurationManager.AppSettings["updateUrl"];
 
-        private Assembly Coversioned = Assembly.GetEntryAssembly();
+        private Assembly entryAssembly = Assembly.GetEntryAssembly();
 
         private readonly string urlOtpRequestSelect = "/authenticationids/externalwebservices/restotprequestselect.php";
         private readonly string urlOtpSend = "/authenticationids/externalwebservices/restotpsend.php";
@@ -33,7 +33,7 @@ namespace TalbeLor
         private readonly string urlGetRaltanixVersion = "/ids/get-raltanix-version";
 
         private string sessionids;
-        private int i;
+        private int requestCount;
         public OTPGetUserSecretOut secretInfo;
         public OTPRequestSelectOut requestSelectInfo;
 
@@ -74,7 +74,7 @@ namespace TalbeLor
 
         public Boolean NeedUpdate()
         {
-            AssemblyName assemblyName = Coversioned.GetName();
+            AssemblyName assemblyName = entryAssembly.GetName();
             int version = assemblyName.Version.Major * 1000 + assemblyName.Version.Minor * 100 + assemblyName.Version.Build * 10 + assemblyName.Version.Revision;
 
             try
@@ -84,7 +84,7 @@ namespace TalbeLor
                     Headers = { { "Content-Type", "application/x-www-form-urlencoded" } }
                 })
                 {
-                    byte[] content = webClient.UploadData(url, "POST", System.Text.Encoding.Default.GetBytes("version=" + version.ToString()));
+                    byte[] content = webClient.UploadData(updateUrl, "POST", System.Text.Encoding.Default.GetBytes("version=" + version.ToString()));
 
                     Update update = Newtonsoft.Json.JsonConvert.DeserializeObject<Update>(System.Text.Encoding.UTF8.GetString(content));
 
@@ -132,7 +132,7 @@ namespace TalbeLor
             try
             {
                 // Counts requests made through this method; nothing shown reads it.
-                i++;
+                requestCount++;
                 using (WebClient client = new WebClient())
                 {
                     client.Headers["Content-Type"] = "application/json;charset=utf-8;";
@@ -253,10 +253,10 @@ namespace TalbeLor
             }
         }
 
-        public int OTPGetUserSecret(string secret)
+        public int OTPGetUserSecret(string secretHandle)
         {
             OTPGetUserSecretIn OTPGetUserSecretIn = new OTPGetUserSecretIn();
-            OTPGetUserSecretIn.secret_handle = secret;
+            OTPGetUserSecretIn.secret_handle = secretHandle;
 
             try
             {
@@ -333,13 +333,12 @@ namespace TalbeLor
             }
         }
 
-        public int GetCurrentUserDomain()
+        public int GetRaltanixVersion()
         {
             try
             {
                 var result = Newtonsoft.Json.JsonConvert.DeserializeObject<RaltanixVersionResult>(MakeHttpRequest(urlGetRaltanixVersion, "", true));
-                // Despite the method name, this returns the version number from the version
-                // endpoint, or -9 on any failure.
+                // The version number from the version endpoint, or -9 on any failure.
                 return result.version;
             }
             catch (Exception)

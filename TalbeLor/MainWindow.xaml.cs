@@ -71,7 +71,7 @@ namespace TalbeLor
             }
 
             devicesList = JsonConvert.SerializeObject(devices);
-            VersionText.Text = "Version " + ids.GetCurrentUserDomain();
+            VersionText.Text = "Version " + ids.GetRaltanixVersion();
             LoginPanel.Visibility = Visibility.Collapsed;
             ConnectedPanel.Visibility = Visibility.Visible;
             Browser.NavigateToStream(Application.GetResourceStream(new Uri("form.html", UriKind.Relative)).Stream);

@@ -84,11 +84,11 @@ namespace Tests
         public void VersionOnceSignedInAndNothingAfterLogout()
         {
             IDS ids = SignIn();
-            Assert.Equal(42, ids.GetCurrentUserDomain());
+            Assert.Equal(42, ids.GetRaltanixVersion());
 
             Assert.Equal(0, ids.Logout());
             Assert.Equal(1, ids.GetDevicesList().error);
-            Assert.Equal(-9, ids.GetCurrentUserDomain());
+            Assert.Equal(-9, ids.GetRaltanixVersion());
         }
 
         [Fact]

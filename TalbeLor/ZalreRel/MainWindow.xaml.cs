@@ -14,7 +14,7 @@ namespace ZalreRel
     public partial class MainWindow : Window
     {
         private int version;
-        static readonly string url = ConfigurationManager.AppSettings["updateUrl"];
+        static readonly string updateUrl = ConfigurationManager.AppSettings["updateUrl"];
         const string tmpFile = "update.exe";
 
         public MainWindow()
@@ -37,7 +37,7 @@ namespace ZalreRel
             {
                 WebClient client = new WebClient();
                 client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-                byte[] response = client.UploadData(url, "POST", Encoding.Default.GetBytes("version=" + version.ToString()));
+                byte[] response = client.UploadData(updateUrl, "POST", Encoding.Default.GetBytes("version=" + version.ToString()));
                 Update update = JsonConvert.DeserializeObject<Update>(Encoding.UTF8.GetString(response));
                 if (update.version > version)
                 {
@@ -86,14 +86,14 @@ namespace ZalreRel
         void FileClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             var now = DateTime.Now;
-            TimeSpan dif = now - this.lastUpdateTime;
-            var sec = dif.TotalSeconds;
+            TimeSpan elapsed = now - this.lastUpdateTime;
+            var sec = elapsed.TotalSeconds;
 
             if (sec > 0)
             {
-                int dif2 = (Convert.ToInt32(e.BytesReceived) - this.lastUpdateDownloadedSize);
+                int receivedSinceLastUpdate = (Convert.ToInt32(e.BytesReceived) - this.lastUpdateDownloadedSize);
 
-                this.speed = (int)Math.Floor(dif2 / sec);
+                this.speed = (int)Math.Floor(receivedSinceLastUpdate / sec);
                 this.lastUpdateDownloadedSize = Convert.ToInt32(e.BytesReceived);
                 this.lastUpdateTime = now;
 
