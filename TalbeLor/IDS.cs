@@ -64,7 +64,7 @@ namespace TalbeLor
             // The server time is read as milliseconds and divided down to seconds before the code
             // is derived, e.g. 1700000000000 becomes 1700000000. Requires OTPRequestSelect to have
             // succeeded first, or requestSelectInfo is null.
-            return totp.getCode(requestSelectInfo.time / 1000).ToString();
+            return totp.getCode(requestSelectInfo.time / 1000);
         }
 
         public string getIDSSession()
@@ -90,7 +90,7 @@ namespace TalbeLor
 
                     // A server version only counts as newer when strictly greater; equal means no
                     // update.
-                    if (update.version > Convert.ToInt32(version))
+                    if (update.version > version)
                     {
                         return true;
                     }
@@ -120,8 +120,7 @@ namespace TalbeLor
             if (OTPSend("totp", true) == -9)
                 return false;
 
-            int status = OTPCheck(CalculateTotp(secret));
-            if (status == -9)
+            if (OTPCheck(CalculateTotp(secret)) == -9)
                 return false;
 
             return true;
@@ -143,8 +142,7 @@ namespace TalbeLor
                         client.Headers.Add(HttpRequestHeader.Cookie, "sessionids=" + sessionids);
                     }
                     byte[] response = client.UploadData(url, "POST", Encoding.UTF8.GetBytes(parameters));
-                    string result = Encoding.UTF8.GetString(response);
-                    return result;
+                    return Encoding.UTF8.GetString(response);
                 }
             }
             catch (Exception)
@@ -165,8 +163,7 @@ namespace TalbeLor
                     client.Headers.Add(HttpRequestHeader.Cookie, "sessionids=" + sessionids);
                     // Unlike the POST helper, this one always sends the cookie and returns null
                     // instead of throwing on failure.
-                    string result = client.DownloadString(url);
-                    return result;
+                    return client.DownloadString(url);
                 }
             }
             catch (Exception e)
@@ -205,9 +202,7 @@ namespace TalbeLor
 
             try
             {
-                OTPSendOut OTPSendOut = Newtonsoft.Json.JsonConvert.DeserializeObject<OTPSendOut>(MakeHttpRequest(urlOtpSend, Newtonsoft.Json.JsonConvert.SerializeObject(OTPSendIn)));
-
-                return OTPSendOut.status;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<OTPSendOut>(MakeHttpRequest(urlOtpSend, Newtonsoft.Json.JsonConvert.SerializeObject(OTPSendIn))).status;
             }
             catch (Exception)
             {
@@ -310,9 +305,7 @@ namespace TalbeLor
             {
                 // The dates are put into the path as given, without encoding, so they must not
                 // contain slashes or other reserved characters.
-                string url = urlGetResults + data.dateFrom + "/" + data.dateTo;
-                string result = MakeHttpGetRequest(url);
-                return result;
+                return MakeHttpGetRequest(urlGetResults + data.dateFrom + "/" + data.dateTo);
             }
             catch (Exception)
             {
@@ -324,8 +317,7 @@ namespace TalbeLor
         {
             try
             {
-                Logout Logout = Newtonsoft.Json.JsonConvert.DeserializeObject<Logout>(MakeHttpRequest(urlLogout, "", true));
-                return Logout.status;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<Logout>(MakeHttpRequest(urlLogout, "", true)).status;
             }
             catch (Exception)
             {
@@ -337,9 +329,8 @@ namespace TalbeLor
         {
             try
             {
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<RaltanixVersionResult>(MakeHttpRequest(urlGetRaltanixVersion, "", true));
                 // The version number from the version endpoint, or -9 on any failure.
-                return result.version;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<RaltanixVersionResult>(MakeHttpRequest(urlGetRaltanixVersion, "", true)).version;
             }
             catch (Exception)
             {
